@@ -81,6 +81,17 @@ public class XfaDocumentService(IHubContext<XfaHub> xfaHubContext, EmbeddedFontS
         state.Document.RuntimeHighlightChanged += (_, eventArgs) => OnRuntimeHighlightChanged(connectionId, eventArgs);
     }
 
+    /// <summary>
+    /// Sends a message to one client on "Receive" + the message class name without its "Message"
+    /// suffix, e.g. ActionCompletedMessage on "ReceiveActionCompleted".
+    /// </summary>
+    private void SendMessage(string connectionId, object message)
+    {
+        var name = message.GetType().Name;
+        if (name.EndsWith("Message")) name = name[..^"Message".Length];
+        _xfaHubContext.Clients.Client(connectionId).SendAsync("Receive" + name, message);
+    }
+
     public void OnRuntimeHighlightChanged(string connectionId, RuntimeHighlightChangedEventArgs eventArgs)
     {
         using var _ = LogContext.PushProperty("ConnectionId", connectionId);
@@ -241,7 +252,7 @@ public class XfaDocumentService(IHubContext<XfaHub> xfaHubContext, EmbeddedFontS
             var config = ConfigurationService.GetConfiguration();
             // For any delivery mode other than the socket, font files are written to the static
             // directory. The summary message is sent either way.
-            if (config.EmbeddedFonts.Delivery != EmbeddedFontDelivery.Socket)
+            if (config.EmbeddedFonts.Delivery != EmbeddedFontDelivery.SignalR)
             {
                 _staticFontsManager.Write(connectionId, embeddedFonts, api.GetEmbeddedFontBytes);
                 Log.Information("Wrote {FontCount} embedded fonts to static directory for connection {ConnectionId}", embeddedFonts.Count, connectionId);
@@ -568,6 +579,17 @@ public class XfaDocumentService(IHubContext<XfaHub> xfaHubContext, EmbeddedFontS
         // Removes any embedded fonts written for this connection when fonts are not delivered over
         // the socket.
         _staticFontsManager.Delete(connectionId);
+    }
+
+    public void CloseDocument(string connectionId)
+    {
+        using var _ = LogContext.PushProperty("ConnectionId", connectionId);
+        using var __ = LogContext.PushProperty("ProcessId", Process.GetCurrentProcess().Id);
+        var state = _connectionStates[connectionId];
+        worker.Enqueue(() =>
+        {
+            state.Document.Close();
+        });
     }
 
     public void OpenDocument(string connectionId, string fileStream, Stopwatch? perfTimer = null)

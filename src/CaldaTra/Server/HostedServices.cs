@@ -1,0 +1,92 @@
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Newtonsoft.Json;
+using Serilog;
+
+namespace CaldaTra.Server
+{
+    /// <summary>
+    /// Holds a named system-wide mutex while the server runs. A second server started beside a
+    /// running one logs an error and stops itself.
+    /// </summary>
+    public sealed class SingleInstanceService(IHostApplicationLifetime lifetime) : IHostedService
+    {
+        private const string MutexName = "CaldaTra.Server.SingleInstance";
+        private Mutex? _mutex;
+
+        public Task StartAsync(CancellationToken cancellationToken)
+        {
+            var mutex = new Mutex(false, MutexName);
+            bool owned;
+            try
+            {
+                owned = mutex.WaitOne(0);
+            }
+            catch (AbandonedMutexException)
+            {
+                // The previous owner ended without releasing it; the mutex is ours now.
+                owned = true;
+            }
+            if (owned)
+            {
+                _mutex = mutex;
+                return Task.CompletedTask;
+            }
+            mutex.Dispose();
+            Log.Error("Another CaldaTra server is already running; this instance stops.");
+            lifetime.StopApplication();
+            return Task.CompletedTask;
+        }
+
+        public Task StopAsync(CancellationToken cancellationToken)
+        {
+            _mutex?.Dispose();
+            _mutex = null;
+            return Task.CompletedTask;
+        }
+    }
+
+    /// <summary>
+    /// Writes server.json under LocalApplicationData/CaldaTra once the server listens, so a desktop
+    /// client can find the running server; deletes it again on stop.
+    /// </summary>
+    public sealed class PdfkitRegistrationService(IServer server, IHostApplicationLifetime lifetime) : IHostedService
+    {
+        public static string RegistrationFilePath => Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CaldaTra", "server.json");
+
+        private bool _registered;
+
+        public Task StartAsync(CancellationToken cancellationToken)
+        {
+            lifetime.ApplicationStarted.Register(() =>
+            {
+                // A server that is already stopping (a second instance) must not replace the
+                // running server's registration.
+                if (lifetime.ApplicationStopping.IsCancellationRequested) return;
+                var registration = new
+                {
+                    url = server.Features.Get<IServerAddressesFeature>()?.Addresses.FirstOrDefault(),
+                    processId = Environment.ProcessId,
+                    version = typeof(PdfkitRegistrationService).Assembly.GetName().Version?.ToString(),
+                    logFile = LoggingService.LogFileBasePath
+                };
+                Directory.CreateDirectory(Path.GetDirectoryName(RegistrationFilePath)!);
+                File.WriteAllText(RegistrationFilePath, JsonConvert.SerializeObject(registration, Formatting.Indented));
+                _registered = true;
+                Log.Information("Registered server at {Url} in {RegistrationFile}", registration.url, RegistrationFilePath);
+            });
+            return Task.CompletedTask;
+        }
+
+        public Task StopAsync(CancellationToken cancellationToken)
+        {
+            if (_registered)
+            {
+                File.Delete(RegistrationFilePath);
+                Log.Information("Removed server registration {RegistrationFile}", RegistrationFilePath);
+            }
+            return Task.CompletedTask;
+        }
+    }
+}

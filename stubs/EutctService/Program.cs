@@ -1,0 +1,1 @@
+namespace EutctService; public class Program { public static void Main(string[] args) { } }
