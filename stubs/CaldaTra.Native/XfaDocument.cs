@@ -84,28 +84,33 @@ public partial class XfaDocument : INativeXfaAPI
         var content = new DocumentContent();
         for (int i = 0; i < GetNumPages(); i++)
         {
-            var page = Pdf.GetPage(i + 1);
-            var contentPage = new ContentPage { PageIndex = i, Width = page.Width, Height = page.Height };
-            var shapes = contentPage.Shapes.Added;
-            foreach (var letter in page.Letters)
-            {
-                shapes.Add(ToTextShape(letter, page.Height, shapes.Count));
-            }
-            int imageIndex = 0;
-            foreach (var image in page.GetImages())
-            {
-                shapes.Add(new ImageShape
-                {
-                    Name = ImageName(i, imageIndex++),
-                    ZIndex = shapes.Count,
-                    Transformation = new Transformation { TranslateX = (float)image.Bounds.Left, TranslateY = (float)(page.Height - image.Bounds.Top) },
-                    Dimensions = new Dimensions { Width = image.Bounds.Width, Height = image.Bounds.Height }
-                });
-            }
-            AddFormShapes(i, shapes);
-            content.Pages.Add(contentPage);
+            content.Pages.Add(GetPage(i));
         }
         return content;
+    }
+
+    private ContentPage GetPage(int i)
+    {
+        var page = Pdf.GetPage(i + 1);
+        var contentPage = new ContentPage { PageIndex = i, Width = page.Width, Height = page.Height };
+        var shapes = contentPage.Shapes.Added;
+        foreach (var letter in page.Letters)
+        {
+            shapes.Add(ToTextShape(letter, page.Height, letter.TextSequence));
+        }
+        int imageIndex = 0;
+        foreach (var image in page.GetImages())
+        {
+            shapes.Add(new ImageShape
+            {
+                Name = ImageName(i, imageIndex++),
+                ZIndex = shapes.Count,
+                Transformation = new Transformation { TranslateX = (float)image.Bounds.Left, TranslateY = (float)(page.Height - image.Bounds.Top) },
+                Dimensions = new Dimensions { Width = image.Bounds.Width, Height = image.Bounds.Height }
+            });
+        }
+        AddFormShapes(i, shapes);
+        return contentPage;
     }
 
     private TextShape ToTextShape(Letter letter, double pageHeight, int zIndex)
@@ -119,7 +124,7 @@ public partial class XfaDocument : INativeXfaAPI
             Bold = letter.Font?.IsBold ?? name.Contains("Bold", StringComparison.OrdinalIgnoreCase),
             Italic = letter.Font?.IsItalic ?? IsItalicName(name),
             BaselineY = (float)(pageHeight - letter.StartBaseLine.Y),
-            Transformation = new Transformation { TranslateX = (float)letter.StartBaseLine.X, TranslateY = (float)(pageHeight - letter.GlyphRectangle.Top) },
+            Transformation = new Transformation { TranslateX = (float)letter.StartBaseLine.X, TranslateY = (float)(pageHeight - letter.BoundingBox.Top) },
             Dimensions = new Dimensions { Width = letter.Width, Height = letter.PointSize },
             EmbeddedFontId = _fontIdByName.GetValueOrDefault(letter.FontName ?? ""),
             ZIndex = zIndex
@@ -147,8 +152,8 @@ public partial class XfaDocument : INativeXfaAPI
             int end = at + query.Length;
             if (wholeWords && ((at > 0 && char.IsLetterOrDigit(text[at - 1])) || (end < text.Length && char.IsLetterOrDigit(text[end])))) continue;
             var matched = letters.Where((_, i) => letterStart[i] >= at && letterStart[i] < end).ToList();
-            double left = matched.Min(l => l.GlyphRectangle.Left), right = matched.Max(l => l.GlyphRectangle.Right);
-            double top = matched.Max(l => l.GlyphRectangle.Top), bottom = matched.Min(l => l.GlyphRectangle.Bottom);
+            double left = matched.Min(l => l.BoundingBox.Left), right = matched.Max(l => l.BoundingBox.Right);
+            double top = matched.Max(l => l.BoundingBox.Top), bottom = matched.Min(l => l.BoundingBox.Bottom);
             int before = Math.Max(0, at - PreviewLength);
             hits.Add(new TextSearchHit
             {

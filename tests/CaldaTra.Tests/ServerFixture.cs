@@ -1,4 +1,7 @@
 using System.Collections.Concurrent;
+using System.Net;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -13,7 +16,7 @@ namespace CaldaTra.Tests;
 /// <summary>The server as Program joins it, on Kestrel at a free port of this machine.</summary>
 public sealed class ServerFixture : IDisposable
 {
-    public WebApplicationFactory<Program> Factory { get; } = new();
+    public RemoteAwareFactory Factory { get; } = new();
     public string BaseAddress { get; }
 
     public ServerFixture()
@@ -25,14 +28,43 @@ public sealed class ServerFixture : IDisposable
 
     public HttpClient Http() => new() { BaseAddress = new Uri(BaseAddress) };
 
-    public async Task<HubClient> ConnectAsync()
+    public async Task<HubClient> ConnectAsync(bool remote = false)
     {
-        var client = new HubClient(new HubConnectionBuilder().WithUrl(BaseAddress + "/xfa").AddNewtonsoftJsonProtocol().Build());
+        var connection = new HubConnectionBuilder()
+            .WithUrl(BaseAddress + "/xfa", options => { if (remote) options.Headers[RemoteAwareFactory.RemoteHeader] = "1"; })
+            .AddNewtonsoftJsonProtocol()
+            .Build();
+        var client = new HubClient(connection);
         await client.Connection.StartAsync();
         return client;
     }
 
     public void Dispose() => Factory.Dispose();
+}
+
+/// <summary>
+/// Every connection to the server runs on this machine; a request with the RemoteHeader is made to
+/// look as if it came from another machine (a documentation address, never called).
+/// </summary>
+public sealed class RemoteAwareFactory : WebApplicationFactory<Program>
+{
+    public const string RemoteHeader = "X-Test-Remote";
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder) =>
+        builder.ConfigureServices(services => services.AddTransient<IStartupFilter, RemoteStartupFilter>());
+
+    private sealed class RemoteStartupFilter : IStartupFilter
+    {
+        public Action<IApplicationBuilder> Configure(Action<IApplicationBuilder> next) => app =>
+        {
+            app.Use(async (context, nextMiddleware) =>
+            {
+                if (context.Request.Headers.ContainsKey(RemoteHeader)) context.Connection.RemoteIpAddress = IPAddress.Parse("192.0.2.10");
+                await nextMiddleware();
+            });
+            next(app);
+        };
+    }
 }
 
 [CollectionDefinition("server")]
