@@ -105,8 +105,8 @@ public partial class XfaDocument : INativeXfaAPI
             {
                 Name = ImageName(i, imageIndex++),
                 ZIndex = shapes.Count,
-                Transformation = new Transformation { TranslateX = (float)image.Bounds.Left, TranslateY = (float)(page.Height - image.Bounds.Top) },
-                Dimensions = new Dimensions { Width = image.Bounds.Width, Height = image.Bounds.Height }
+                Transformation = new Transformation { TranslateX = (float)image.BoundingBox.Left, TranslateY = (float)(page.Height - image.BoundingBox.Top) },
+                Dimensions = new Dimensions { Width = image.BoundingBox.Width, Height = image.BoundingBox.Height }
             });
         }
         AddFormShapes(i, shapes);
@@ -121,8 +121,8 @@ public partial class XfaDocument : INativeXfaAPI
             Text = letter.Value,
             FontFamily = name,
             FontSize = (float)letter.PointSize,
-            Bold = letter.Font?.IsBold ?? name.Contains("Bold", StringComparison.OrdinalIgnoreCase),
-            Italic = letter.Font?.IsItalic ?? IsItalicName(name),
+            Bold = letter.FontDetails?.IsBold ?? name.Contains("Bold", StringComparison.OrdinalIgnoreCase),
+            Italic = letter.FontDetails?.IsItalic ?? IsItalicName(name),
             BaselineY = (float)(pageHeight - letter.StartBaseLine.Y),
             Transformation = new Transformation { TranslateX = (float)letter.StartBaseLine.X, TranslateY = (float)(pageHeight - letter.BoundingBox.Top) },
             Dimensions = new Dimensions { Width = letter.Width, Height = letter.PointSize },

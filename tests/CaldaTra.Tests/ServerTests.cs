@@ -59,26 +59,49 @@ public class SingleInstanceTests
     {
         var dataHome = Directory.CreateTempSubdirectory().FullName;
         var registration = Path.Combine(dataHome, "CaldaTra", "server.json");
-        using var first = StartServer(dataHome, 5871, out _);
-        for (int i = 0; i < 100 && !File.Exists(registration); i++) Thread.Sleep(100);
+        using var first = new ServerProcess(dataHome, 5871);
         Assert.True(File.Exists(registration));
 
-        using var second = StartServer(dataHome, 5872, out var secondLogs);
-        Assert.True(second.WaitForExit(20000));
-        Assert.Contains("Another CaldaTra server is already running", File.ReadAllText(Directory.GetFiles(secondLogs).Single()));
+        using var second = new ServerProcess(dataHome, 5872, waitForStart: false);
+        Assert.True(second.Process.WaitForExit(20000));
+        Assert.Contains("Another CaldaTra server is already running", second.Log());
         Assert.True(File.Exists(registration));
 
-        Process.Start("kill", $"-TERM {first.Id}").WaitForExit();
-        Assert.True(first.WaitForExit(20000));
+        first.Stop();
         Assert.False(File.Exists(registration));
     }
+}
 
-    private static Process StartServer(string dataHome, int port, out string logDirectory)
+/// <summary>The server started as its own program, with its own local application-data folder.</summary>
+public sealed class ServerProcess : IDisposable
+{
+    private readonly string _logDirectory = Directory.CreateTempSubdirectory().FullName;
+    public Process Process { get; }
+    public HttpClient Http { get; }
+
+    public ServerProcess(string dataHome, int port, bool waitForStart = true)
     {
-        logDirectory = Directory.CreateTempSubdirectory().FullName;
         var start = new ProcessStartInfo("dotnet", [typeof(Program).Assembly.Location, "--port", port.ToString()]);
         start.Environment["XDG_DATA_HOME"] = dataHome;
-        start.Environment["WELVITOR_LOG_DIR"] = logDirectory;
-        return Process.Start(start)!;
+        start.Environment["WELVITOR_LOG_DIR"] = _logDirectory;
+        Process = Process.Start(start)!;
+        Http = new HttpClient { BaseAddress = new Uri($"http://localhost:{port}") };
+        var registration = Path.Combine(dataHome, "CaldaTra", "server.json");
+        for (int i = 0; waitForStart && i < 200 && !File.Exists(registration); i++) Thread.Sleep(100);
+    }
+
+    public string Log() => string.Concat(Directory.GetFiles(_logDirectory).Select(File.ReadAllText));
+
+    /// <summary>Stops the server as the system does, with SIGTERM.</summary>
+    public void Stop()
+    {
+        Process.Start("kill", $"-TERM {Process.Id}").WaitForExit();
+        Assert.True(Process.WaitForExit(20000));
+    }
+
+    public void Dispose()
+    {
+        if (!Process.HasExited) Process.Kill();
+        Process.Dispose();
     }
 }
