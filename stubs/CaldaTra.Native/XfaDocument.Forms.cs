@@ -282,9 +282,9 @@ public partial class XfaDocument
         var pages = new List<IndirectReference>();
         void Walk(IToken? node)
         {
-            if (node is not IndirectReferenceToken reference || ResolveToken(node) is not DictionaryToken dictionary) return;
+            if (ResolveToken(node) is not DictionaryToken dictionary) return;
             if (Resolve(dictionary, "Kids") is ArrayToken kids) kids.Data.ToList().ForEach(Walk);
-            else pages.Add(reference.Data);
+            else if (node is IndirectReferenceToken reference) pages.Add(reference.Data);
         }
         Pdf.Structure.Catalog.CatalogDictionary.TryGet(NameToken.Pages, out IToken? root);
         Walk(root);

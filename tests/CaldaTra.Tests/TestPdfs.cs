@@ -60,6 +60,39 @@ public static class TestPdfs
         return Encoding.Latin1.GetBytes(pdf.ToString());
     }
 
+    /// <summary>
+    /// A two-page AcroForm: a text field "name" (value "Ann", MaxLen 5), push buttons with GoTo page 2,
+    /// SubmitForm (FDF, XFDF to a mailto: address, PDF, URL-encoded with GET), ResetForm, ImportData
+    /// and Named Print and Close actions, and a signature field.
+    /// </summary>
+    public static byte[] Form()
+    {
+        string[] buttons =
+        [
+            "/T (goto) /A << /S /GoTo /D [15 0 R /Fit] >>",
+            "/T (submitFdf) /A << /S /SubmitForm /F (https://forms.example/fdf) /Flags 0 >>",
+            "/T (submitXfdf) /A << /S /SubmitForm /F (mailto:forms@example.invalid) /Flags 32 >>",
+            "/T (submitPdf) /A << /S /SubmitForm /F << /Type /Filespec /F (https://forms.example/pdf) >> /Flags 256 >>",
+            "/T (submitQuery) /A << /S /SubmitForm /F (https://forms.example/query) /Flags 12 >>",
+            "/T (reset) /A << /S /ResetForm >>",
+            "/T (import) /A << /S /ImportData /F (data.fdf) >>",
+            "/T (print) /A << /S /Named /N /Print >>",
+            "/T (close) /A << /S /Named /N /Close >>",
+        ];
+        var widgets = Enumerable.Range(4, 11).Select(n => $"{n} 0 R");
+        var objects = new List<string>
+        {
+            $"<< /Type /Catalog /Pages 2 0 R /AcroForm << /Fields [{string.Join(" ", widgets)}] >> >>",
+            "<< /Type /Pages /Kids [3 0 R 15 0 R] /Count 2 >>",
+            $"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Annots [{string.Join(" ", widgets)}] >>",
+            "<< /Type /Annot /Subtype /Widget /FT /Tx /T (name) /V (Ann) /MaxLen 5 /Rect [100 700 300 720] /P 3 0 R >>",
+        };
+        objects.AddRange(buttons.Select((button, i) => $"<< /Type /Annot /Subtype /Widget /FT /Btn /Ff 65536 {button} /Rect [100 {600 - 30 * i} 160 {620 - 30 * i}] /P 3 0 R >>"));
+        objects.Add("<< /Type /Annot /Subtype /Widget /FT /Sig /T (signature) /Rect [300 100 500 150] /P 3 0 R >>");
+        objects.Add("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] >>");
+        return FromObjects([.. objects]);
+    }
+
     /// <summary>A 2x2 RGB PNG: red, green / blue, white.</summary>
     public static readonly byte[] Png = BuildPng();
 
