@@ -11,7 +11,9 @@ public class Program
 
     public static void Main(string[] args)
     {
-        var app = WebApplication.CreateBuilder(args).Build();
+        var builder = WebApplication.CreateBuilder(args);
+        builder.WebHost.UseUrls(builder.Configuration["urls"] ?? "http://localhost:5080");
+        var app = builder.Build();
         var codes = File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "codelists.csv")).Skip(1)
             .Select(line => line.Split(',', 4))
             .Select(fields => (List: fields[0], Code: fields[1], Language: fields[2], Description: fields[3]))
@@ -41,7 +43,7 @@ public class Program
             }
         });
 
-        app.Run(app.Configuration["urls"] is null ? "http://localhost:5080" : null);
+        app.Run();
     }
 
     private static IResult Envelope(XElement content, int statusCode = 200) => Results.Content(
