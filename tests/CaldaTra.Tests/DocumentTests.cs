@@ -157,8 +157,12 @@ public class DocumentTests(ServerFixture server)
         Assert.Equal(HttpStatusCode.OK, (await http.GetAsync(folder + id + ".woff")).StatusCode);
 
         await client.DisposeAsync();
-        await Task.Delay(500);
-        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync(folder + "fonts.css")).StatusCode);
+        var status = HttpStatusCode.OK;
+        for (int i = 0; i < 50 && status != HttpStatusCode.NotFound; i++, await Task.Delay(100))
+        {
+            status = (await http.GetAsync(folder + "fonts.css")).StatusCode;
+        }
+        Assert.Equal(HttpStatusCode.NotFound, status);
     }
 
     [Fact]
