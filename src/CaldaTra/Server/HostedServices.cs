@@ -12,36 +12,44 @@ namespace CaldaTra.Server
     public sealed class SingleInstanceService(IHostApplicationLifetime lifetime) : IHostedService
     {
         private const string MutexName = "CaldaTra.Server.SingleInstance";
-        private Mutex? _mutex;
+        private readonly ManualResetEventSlim _stopping = new();
 
         public Task StartAsync(CancellationToken cancellationToken)
         {
-            var mutex = new Mutex(false, MutexName);
-            bool owned;
-            try
+            // A mutex belongs to the thread that takes it, so one thread holds it while the server
+            // runs and releases it on stop.
+            var acquired = new TaskCompletionSource<bool>();
+            var holder = new Thread(() =>
             {
-                owned = mutex.WaitOne(0);
-            }
-            catch (AbandonedMutexException)
+                using var mutex = new Mutex(false, MutexName);
+                bool owned;
+                try
+                {
+                    owned = mutex.WaitOne(0);
+                }
+                catch (AbandonedMutexException)
+                {
+                    // The previous owner ended without releasing it; the mutex is ours now.
+                    owned = true;
+                }
+                acquired.SetResult(owned);
+                if (!owned) return;
+                _stopping.Wait();
+                mutex.ReleaseMutex();
+            }) { IsBackground = true, Name = "SingleInstanceGuard" };
+            holder.Start();
+
+            if (!acquired.Task.Result)
             {
-                // The previous owner ended without releasing it; the mutex is ours now.
-                owned = true;
+                Log.Error("Another CaldaTra server is already running; this instance stops.");
+                lifetime.StopApplication();
             }
-            if (owned)
-            {
-                _mutex = mutex;
-                return Task.CompletedTask;
-            }
-            mutex.Dispose();
-            Log.Error("Another CaldaTra server is already running; this instance stops.");
-            lifetime.StopApplication();
             return Task.CompletedTask;
         }
 
         public Task StopAsync(CancellationToken cancellationToken)
         {
-            _mutex?.Dispose();
-            _mutex = null;
+            _stopping.Set();
             return Task.CompletedTask;
         }
     }
