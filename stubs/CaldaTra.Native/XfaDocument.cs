@@ -1,7 +1,6 @@
 // Stand-in for the native XFA engine (a renderer and XFA form engine that is not rebuilt here).
 // It reads the PDF with PdfPig and computes every answer from the document it was given; it runs no
 // XFA or JavaScript and raises its events synchronously on the calling thread.
-using System.Text;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Filters;
