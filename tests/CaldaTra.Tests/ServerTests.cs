@@ -64,6 +64,7 @@ public class SingleInstanceTests
 
         using var second = new ServerProcess(dataHome, 5872, waitForStart: false);
         Assert.True(second.Process.WaitForExit(20000));
+        Assert.Equal(1, second.Process.ExitCode);
         Assert.Contains("Another CaldaTra server is already running", second.Log());
         Assert.True(File.Exists(registration));
 

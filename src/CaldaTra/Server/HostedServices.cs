@@ -9,7 +9,7 @@ namespace CaldaTra.Server
     /// Holds a named system-wide mutex while the server runs. A second server started beside a
     /// running one logs an error and stops itself.
     /// </summary>
-    public sealed class SingleInstanceService(IHostApplicationLifetime lifetime) : IHostedService
+    public sealed class SingleInstanceService : IHostedService
     {
         private const string MutexName = "CaldaTra.Server.SingleInstance";
         private readonly ManualResetEventSlim _stopping = new();
@@ -41,8 +41,10 @@ namespace CaldaTra.Server
 
             if (!acquired.Task.Result)
             {
+                // Stopping the host here would cancel Kestrel's start and end in an unhandled exception.
                 Log.Error("Another CaldaTra server is already running; this instance stops.");
-                lifetime.StopApplication();
+                Log.CloseAndFlush();
+                Environment.Exit(1);
             }
             return Task.CompletedTask;
         }
