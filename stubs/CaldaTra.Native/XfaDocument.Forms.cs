@@ -21,10 +21,10 @@ public partial class XfaDocument
     private sealed record State(
         ImmutableDictionary<string, string> Values,
         ImmutableDictionary<int, ImmutableList<BaseAnnotation>> Annotations,
-        ImmutableDictionary<int, ImmutableList<BaseShape>> Flattened);
+        ImmutableDictionary<int, ImmutableList<BaseAnnotation>> Flattened);
 
     private List<Field> _fields = [];
-    private State _state = new(ImmutableDictionary<string, string>.Empty, ImmutableDictionary<int, ImmutableList<BaseAnnotation>>.Empty, ImmutableDictionary<int, ImmutableList<BaseShape>>.Empty);
+    private State _state = new(ImmutableDictionary<string, string>.Empty, ImmutableDictionary<int, ImmutableList<BaseAnnotation>>.Empty, ImmutableDictionary<int, ImmutableList<BaseAnnotation>>.Empty);
     private readonly History _history;
     private IReadOnlyCollection<int> _lastChangePages = [];
 
@@ -54,7 +54,7 @@ public partial class XfaDocument
         {
             Values = _fields.ToImmutableDictionary(f => f.Name, f => f.InitialValue),
             Annotations = ImmutableDictionary<int, ImmutableList<BaseAnnotation>>.Empty,
-            Flattened = ImmutableDictionary<int, ImmutableList<BaseShape>>.Empty
+            Flattened = ImmutableDictionary<int, ImmutableList<BaseAnnotation>>.Empty
         };
         _history.Clear();
     }
@@ -107,7 +107,7 @@ public partial class XfaDocument
                 ZIndex = shapes.Count
             });
         }
-        foreach (var shape in _state.Flattened.GetValueOrDefault(page, []))
+        foreach (var shape in _state.Flattened.GetValueOrDefault(page, []).SelectMany(AnnotationShapes))
         {
             shapes.Add(shape);
         }
@@ -415,7 +415,8 @@ public partial class XfaDocument
 
     public void FlattenAllAnnotations() => Flatten(_ => true, _ => true);
 
-    // Flattened annotations leave the annotation list; their appearance stays on the page.
+    // Flattened annotations leave the annotation list; their appearance stays on the page, and the saved
+    // document keeps them as annotations.
     private void Flatten(Func<(int Page, ImmutableList<BaseAnnotation> List), bool> pages, Predicate<BaseAnnotation> which)
     {
         var after = _state;
@@ -428,7 +429,7 @@ public partial class XfaDocument
             after = after with
             {
                 Annotations = after.Annotations.SetItem(page, list.RemoveAll(which)),
-                Flattened = after.Flattened.SetItem(page, after.Flattened.GetValueOrDefault(page, []).AddRange(flattened.SelectMany(AnnotationShapes)))
+                Flattened = after.Flattened.SetItem(page, after.Flattened.GetValueOrDefault(page, []).AddRange(flattened))
             };
         }
         if (touched.Count > 0) Change(after, touched);

@@ -1,6 +1,8 @@
 // Stand-in for the native XFA engine (a renderer and XFA form engine that is not rebuilt here).
 // It reads the PDF with PdfPig and computes every answer from the document it was given; it runs no
 // XFA or JavaScript and raises its events synchronously on the calling thread.
+using System.Text;
+using SkiaSharp;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Filters;
@@ -141,16 +143,23 @@ public partial class XfaDocument : INativeXfaAPI
         if (string.IsNullOrEmpty(query) || page < 0 || page >= GetNumPages()) return hits;
         var pdfPage = Pdf.GetPage(page + 1);
         var letters = pdfPage.Letters;
-        var text = string.Concat(letters.Select(l => l.Value));
-        // Letter i starts at letterStart[i] in the page text.
+        // Letter i starts at letterStart[i] in the page text; a letter that starts a new line follows a space.
+        var builder = new StringBuilder();
         var letterStart = new int[letters.Count];
-        for (int i = 0, position = 0; i < letters.Count; position += letters[i].Value.Length, i++) letterStart[i] = position;
+        for (int i = 0; i < letters.Count; i++)
+        {
+            if (i > 0 && Math.Abs(letters[i].StartBaseLine.Y - letters[i - 1].StartBaseLine.Y) > letters[i - 1].PointSize / 2) builder.Append(' ');
+            letterStart[i] = builder.Length;
+            builder.Append(letters[i].Value);
+        }
+        var text = builder.ToString();
         var comparison = caseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
         for (int at = text.IndexOf(query, comparison); at >= 0; at = text.IndexOf(query, at + 1, comparison))
         {
             int end = at + query.Length;
             if (wholeWords && ((at > 0 && char.IsLetterOrDigit(text[at - 1])) || (end < text.Length && char.IsLetterOrDigit(text[end])))) continue;
             var matched = letters.Where((_, i) => letterStart[i] >= at && letterStart[i] < end).ToList();
+            if (matched.Count == 0) continue;
             double left = matched.Min(l => l.BoundingBox.Left), right = matched.Max(l => l.BoundingBox.Right);
             double top = matched.Max(l => l.BoundingBox.Top), bottom = matched.Min(l => l.BoundingBox.Bottom);
             int before = Math.Max(0, at - PreviewLength);
@@ -167,12 +176,10 @@ public partial class XfaDocument : INativeXfaAPI
         return hits;
     }
 
-    public byte[] Fetch() => _data;
+    // The stand-in flattens nothing: print and print-copy data are the document as it stands.
+    public byte[] GetFlattenedDocumentForPrintData(bool printAnnotations = true) => Fetch();
 
-    // The stand-in flattens nothing: print and print-copy data are the document's own bytes.
-    public byte[] GetFlattenedDocumentForPrintData(bool printAnnotations = true) => _data;
-
-    public byte[] GetPrintCopyData() => _data;
+    public byte[] GetPrintCopyData() => Fetch();
 
     public List<EmbeddedFontInfo> GetEmbeddedFonts() => _embeddedFonts.Values.Select(f => f.Info).ToList();
 
@@ -247,9 +254,15 @@ public partial class XfaDocument : INativeXfaAPI
                         bytes = image.RawBytes.ToArray();
                     }
                 }
-                else if (image.TryGetPng(out var png))
+                if (bytes is null && image.TryGetPng(out var png))
                 {
                     bytes = png;
+                    if (format == ImageFormat.Jpeg)
+                    {
+                        using var bitmap = SKBitmap.Decode(png);
+                        using var jpeg = bitmap.Encode(SKEncodedImageFormat.Jpeg, 90);
+                        bytes = jpeg.ToArray();
+                    }
                 }
                 if (bytes is null) return;
                 SendFileRequested?.Invoke(this, new SendFileEventArgs

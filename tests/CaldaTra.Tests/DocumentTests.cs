@@ -95,6 +95,16 @@ public class DocumentTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task AWholeWordSearchFindsAWordAtALineEnd()
+    {
+        await using var client = await OpenAsync(TestPdfs.Text("Invoice for Alpine Widgets\nTotal due 4200 EUR"));
+        await client.Send("SendSearch", new SearchMessage { Query = "widgets", WholeWords = true });
+        var hit = client.Next("ReceiveSearchStatus")["hits"]!.Single();
+        Assert.Equal("Widgets", (string?)hit["previewMatch"]);
+        Assert.Equal(" Total due 4200 EUR", (string?)hit["previewAfter"]);
+    }
+
+    [Fact]
     public async Task ASearchCancelledWhileItWaitsReportsCancelled()
     {
         await using var client = await server.ConnectAsync();
@@ -166,7 +176,7 @@ public class DocumentTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task ExtractImageLaunchesTheImage()
+    public async Task ExtractImageLaunchesTheImageAsPngOrJpeg()
     {
         await using var client = await OpenAsync(TestPdfs.EmbeddedFontAndImage());
         await client.Send("SendGetPages", new GetPagesMessage { FirstPage = 0, NumPages = 1 });
@@ -176,5 +186,8 @@ public class DocumentTests(ServerFixture server)
         Assert.Equal((string)image["name"]! + ".png", (string?)launch["filename"]);
         Assert.Equal((int)FileLaunchType.Save, (int)launch["launchType"]!);
         Assert.Equal(new byte[] { 137, 80, 78, 71 }, Convert.FromBase64String((string)launch["base64Data"]!)[..4]);
+
+        await client.Send("ExtractImage", new ExtractImageMessage { Name = (string)image["name"]!, Format = ImageFormat.Jpeg });
+        Assert.Equal(new byte[] { 0xFF, 0xD8, 0xFF }, Convert.FromBase64String((string)client.Next("ReceiveLaunchFile")["base64Data"]!)[..3]);
     }
 }

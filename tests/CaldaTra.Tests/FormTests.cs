@@ -1,5 +1,8 @@
 using CaldaTra.Messages;
 using Newtonsoft.Json.Linq;
+using UglyToad.PdfPig;
+using UglyToad.PdfPig.AcroForms.Fields;
+using UglyToad.PdfPig.Annotations;
 
 namespace CaldaTra.Tests;
 
@@ -95,6 +98,26 @@ public class FormTests(ServerFixture server)
         var cleared = client.Next("ReceiveUpdated");
         Assert.False((bool)cleared["hasUndo"]!);
         Assert.Empty(cleared["pages"]!);
+    }
+
+    [Fact]
+    public async Task TheSavedDocumentKeepsFieldEditsAndAnnotations()
+    {
+        await using var client = await OpenFormAsync();
+        await Update(client, EventType.DataChanged, "name", "Bea");
+        client.Next("ReceiveUpdated");
+        var note = new MarkupAnnotation { Uid = "note", Subtype = AnnotationSubtype.Text, Contents = "Remember", Rect = new Rect { Width = 100, Height = 20 } };
+        await client.Send("UpdateAnnotation", new CaldaTra.Server.UpdateAnnotationMessage { PageIndex = 0, Annotation = note });
+        client.Next("ReceiveUpdated");
+        await client.Send("SendSave");
+        var data = (string)client.Next("ReceiveFetched")["data"]!;
+
+        using var saved = PdfDocument.Open(Convert.FromBase64String(data[(data.IndexOf(',') + 1)..]));
+        Assert.True(saved.TryGetForm(out var form));
+        Assert.Equal("Bea", form.Fields.OfType<AcroTextField>().Single().Value);
+        var annotations = saved.GetPage(1).GetAnnotations().ToList();
+        Assert.Equal(11, annotations.Count(a => a.Type == AnnotationType.Widget));
+        Assert.Equal("Remember", annotations.Single(a => a.Type == AnnotationType.Text).Content);
     }
 
     [Fact]
