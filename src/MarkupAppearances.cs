@@ -58,9 +58,13 @@ public class MarkupAppearances
         document.Open(data, "", openWithoutWarning);
 
         const int waitTimeoutMs = 10000;
-        if (!documentOpened.WaitOne(waitTimeoutMs) || !success)
+        bool signalled = documentOpened.WaitOne(waitTimeoutMs);
+        // An open that timed out may still signal the handle later, so only a signalled one is disposed.
+        if (signalled) documentOpened.Dispose();
+        if (!signalled || !success)
         {
             Log.Error("Couldn't open cached document.");
+            document.Close();
             return null;
         }
         return document;
@@ -113,7 +117,7 @@ public class MarkupAppearances
         if (!File.Exists(path))
         {
             Log.Warning("PDF file not found: {path}", path);
-            return (null, false);
+            return (null, true);
         }
         byte[] pdfData;
         try {
@@ -217,13 +221,16 @@ public class MarkupAppearances
 
     public INativeXfaAPI Get(string id)
     {
-        if (_documents.ContainsKey(id) == false)
+        lock (_lock)
         {
-            return null;
-        }
-        else
-        {
-            return _documents[id].api;
+            if (_documents.ContainsKey(id) == false)
+            {
+                return null;
+            }
+            else
+            {
+                return _documents[id].api;
+            }
         }
     }
 

@@ -29,17 +29,18 @@ public class Program
         BugSplatService.Initialize();
 
         // Post unhandled exceptions from anywhere in the process to BugSplat.
-        System.AppDomain.CurrentDomain.UnhandledException += async (_, e) =>
+        // The process ends once this handler returns, so it waits for the post.
+        System.AppDomain.CurrentDomain.UnhandledException += (_, e) =>
         {
             if (e.ExceptionObject is Exception ex)
             {
-                await BugSplatService.PostAsync(ex, "Unhandled AppDomain exception");
+                BugSplatService.PostAsync(ex, "Unhandled AppDomain exception").GetAwaiter().GetResult();
             }
         };
         System.Threading.Tasks.TaskScheduler.UnobservedTaskException += async (_, e) =>
         {
-            await BugSplatService.PostAsync(e.Exception, "Unobserved Task exception");
             e.SetObserved();
+            await BugSplatService.PostAsync(e.Exception, "Unobserved Task exception");
         };
 
         var builder = WebApplication.CreateBuilder(args);
@@ -69,7 +70,7 @@ public class Program
             {
                 builder.AllowAnyHeader()
                        .AllowAnyMethod()
-                       .SetIsOriginAllowed(host => true)
+                       .SetIsOriginAllowed(IsLocalOrigin)
                        .AllowCredentials();
             });
         });
@@ -98,6 +99,16 @@ public class Program
         var app = builder.Build();
 
         app.UseCors("CorsPolicy");
+        // CORS leaves the hub's WebSocket handshake alone, so a page from another host is refused here.
+        app.Use(async (ctx, next) =>
+        {
+            if (ctx.Request.Path.StartsWithSegments("/xfa") && ctx.Request.Headers.Origin.Count > 0 && !IsLocalOrigin(ctx.Request.Headers.Origin))
+            {
+                ctx.Response.StatusCode = 403;
+                return;
+            }
+            await next();
+        });
         // Catch unhandled exceptions from HTTP/SignalR request handlers and
         // post them to BugSplat.
         app.UseExceptionHandler(errorApp =>
@@ -201,4 +212,8 @@ public class Program
         app.MapFallbackToFile("/index.html");
         app.Run();
     }
+
+    // Only pages served from this machine may call the hub and the endpoints with credentials.
+    private static bool IsLocalOrigin(string? origin) =>
+        System.Uri.TryCreate(origin, System.UriKind.Absolute, out var uri) && uri.IsLoopback;
 }

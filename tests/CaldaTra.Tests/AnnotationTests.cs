@@ -170,6 +170,6 @@ public class MarkupAppearancesTests
 
         File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddMinutes(1));
         Assert.True(Ask(MarkupAppearances.RenderRequestScope.Preview));
-        Assert.False(appearances.GetOrOpen(new AppearanceSource { Id = "missing", SourcePdf = path + ".missing" }).NeedsRendering);
+        Assert.True(appearances.GetOrOpen(new AppearanceSource { Id = "missing", SourcePdf = path + ".missing" }).NeedsRendering);
     }
 }

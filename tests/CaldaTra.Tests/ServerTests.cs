@@ -26,6 +26,20 @@ public class ServerTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task OnlyPagesOfThisMachineMayUseTheHub()
+    {
+        HttpRequestMessage Negotiate(string origin) => new(HttpMethod.Post, "/xfa/negotiate?negotiateVersion=1") { Headers = { { "Origin", origin } } };
+        var local = await server.Http().SendAsync(Negotiate("http://localhost:3000"));
+        Assert.Equal("http://localhost:3000", local.Headers.GetValues("Access-Control-Allow-Origin").Single());
+        var foreign = await server.Http().SendAsync(Negotiate("https://example.com"));
+        Assert.False(foreign.Headers.Contains("Access-Control-Allow-Origin"));
+
+        using var socket = new System.Net.WebSockets.ClientWebSocket();
+        socket.Options.SetRequestHeader("Origin", "https://example.com");
+        await Assert.ThrowsAsync<System.Net.WebSockets.WebSocketException>(() => socket.ConnectAsync(new Uri(server.BaseAddress.Replace("http", "ws") + "/xfa"), default));
+    }
+
+    [Fact]
     public void WritesItsJsonLogFile()
     {
         var logFile = LoggingService.LogFileBasePath!;

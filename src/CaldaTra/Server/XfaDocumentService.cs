@@ -25,7 +25,8 @@ public class XfaDocumentService(IHubContext<XfaHub> xfaHubContext, EmbeddedFontS
 
     private MainWorker worker = new();
 
-    private readonly Dictionary<string, ConnectionState> _connectionStates = new();
+    // Hub threads add and remove connections while the worker thread reads them.
+    private readonly IDictionary<string, ConnectionState> _connectionStates = new ConcurrentDictionary<string, ConnectionState>();
     public IReadOnlySet<string> LiveConnectionIds => _connectionStates.Keys.ToHashSet();
 
     readonly MarkupAppearances _markupAppearances = new();

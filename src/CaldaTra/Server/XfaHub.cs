@@ -65,6 +65,7 @@ namespace CaldaTra.Server {
             using (LogContext.PushProperty("ProcessId", Process.GetCurrentProcess().Id)) {
                 Log.Information("Client disconnected");
                 _XfaDocumentService.Disconnect(Context.ConnectionId);
+                _perfTimers.TryRemove(Context.ConnectionId, out _);
             }
 
             await base.OnDisconnectedAsync(exception);
