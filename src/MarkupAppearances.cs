@@ -53,8 +53,6 @@ public class MarkupAppearances
             documentOpened.Set();
 
         };
-        var sw = new System.Diagnostics.Stopwatch();
-        sw.Start();
         document.Open(data, "", openWithoutWarning);
 
         const int waitTimeoutMs = 10000;

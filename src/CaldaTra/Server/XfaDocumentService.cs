@@ -8,7 +8,6 @@ using System.Collections.Concurrent;
 using Serilog.Context;
 using CaldaTra.Native;
 using System.Diagnostics;
-using CaldaTra.Native;
 using BlendMode = CaldaTra.Native.BlendMode;
 
 namespace CaldaTra.Server;
@@ -34,7 +33,7 @@ public class XfaDocumentService(IHubContext<XfaHub> xfaHubContext, EmbeddedFontS
     public void NewDocument(string connectionId, INativeXfaAPI document)
     {
         using var _ = LogContext.PushProperty("ConnectionId", connectionId);
-        using var ___ = LogContext.PushProperty("ProcessId", Process.GetCurrentProcess().Id);
+        using var __ = LogContext.PushProperty("ProcessId", Process.GetCurrentProcess().Id);
         Log.Information("Creating a new document for connection");
 
         var state = new ConnectionState
@@ -1213,7 +1212,7 @@ public class XfaDocumentService(IHubContext<XfaHub> xfaHubContext, EmbeddedFontS
             }
             else
             {
-                Log.Error($"FlattenAnnotationMessage: pageIndex or ID invalid.");
+                Log.Error("FlattenAnnotationMessage: pageIndex or ID invalid.");
             }
         });
     }
