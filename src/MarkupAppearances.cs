@@ -244,15 +244,15 @@ public class MarkupAppearances
         {
             bool needsRendering = false;
             var writeTime = appearanceSource.IsBinary ? DateTime.MinValue : GetLastWriteTime(appearanceSource.SourcePdf);
-            bool exists = false;
+            bool stale = false;
             if (appearanceSource.IsDynamic == false && _documents.ContainsKey(appearanceSource.Id))
             {
                 // Cached document — only reuse it if its recorded write time
                 // matches what we just looked up.
                 var entry = _documents[appearanceSource.Id];
                 MoveToTop(appearanceSource.Id);
-                exists = entry.lastWriteTime != writeTime;
-                if (!exists)
+                stale = entry.lastWriteTime != writeTime;
+                if (!stale)
                 {
                     if (!_renderBudgets.TryGetValue(appearanceSource.Id, out var budget) || budget.lastWriteTime == entry.lastWriteTime)
                     {
@@ -301,7 +301,7 @@ public class MarkupAppearances
                     }
                 }
                 ForgetRenderBudget(appearanceSource.Id);
-                if (exists)
+                if (stale)
                 {
                     // Changed source timestamp: keep the cache slot and refresh
                     // its document and write time.

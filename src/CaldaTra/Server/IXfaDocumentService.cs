@@ -14,10 +14,10 @@ namespace CaldaTra.Server {
     public interface IDocumentService {
         public void NewDocument(string connectionId, INativeXfaAPI document);
         void CloseDocument(string connectionId);
-        void OpenDocument(string connectionId, String fileStream, Stopwatch? perfTimer = null);
+        void OpenDocument(string connectionId, string dataUri, Stopwatch? perfTimer = null);
         void OpenDocumentFromBytes(string connectionId, byte[] documentData, Stopwatch? perfTimer = null);
         void SaveAsDocument(string connectionId, bool flatten, bool forPrint = false);
-        void UpdateDocument(string connectionId, Messages.UpdateMessage updateParameters);
+        void UpdateDocument(string connectionId, Messages.UpdateMessage updateMessage);
         void NotifyFieldEdit(string connectionId, string name, string change, string previousValue, int startSelection, int endSelection);
         void GetDocumentPages(string connectionId, int firstPage, int numPages);
         void ResetDocument(string connectionId);

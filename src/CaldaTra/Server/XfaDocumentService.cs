@@ -592,7 +592,7 @@ public class XfaDocumentService(IHubContext<XfaHub> xfaHubContext, EmbeddedFontS
         });
     }
 
-    public void OpenDocument(string connectionId, string fileStream, Stopwatch? perfTimer = null)
+    public void OpenDocument(string connectionId, string dataUri, Stopwatch? perfTimer = null)
     {
         using var _ = LogContext.PushProperty("ConnectionId", connectionId);
         using var __ = LogContext.PushProperty("ProcessId", Process.GetCurrentProcess().Id);
@@ -602,7 +602,7 @@ public class XfaDocumentService(IHubContext<XfaHub> xfaHubContext, EmbeddedFontS
         worker.Enqueue(() =>
         {
             // skip unnecessary data prefix
-            string cleanBase64 = fileStream.Replace(PdfDataPrefix, "");
+            string cleanBase64 = dataUri.Replace(PdfDataPrefix, "");
             byte[] pdfData = Convert.FromBase64String(cleanBase64);
             var elapsedBeforeOpen = state.PerfTimer?.ElapsedMilliseconds ?? 0;
             state.Document.Open(pdfData);

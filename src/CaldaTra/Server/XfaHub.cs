@@ -81,7 +81,7 @@ namespace CaldaTra.Server {
                 }
 
                 // Handle FilePath option - read file directly on server
-                string fileStream;
+                string dataUri;
                 if (!string.IsNullOrEmpty(message.FilePath)) {
                     // Security: Check if connection is local for file path access
                     var isLocal = IsLocalConnection();
@@ -135,14 +135,14 @@ namespace CaldaTra.Server {
                     // Normalize data URI prefix (handle both raw base64 and data URI formats)
                     if (message.Data.StartsWith("data:application/pdf;base64,")) {
                         // Already correctly formatted
-                        fileStream = message.Data;
+                        dataUri = message.Data;
                     }
                     else if (message.Data.StartsWith("data:")) {
                         // Has data URI prefix but might be incorrectly formatted, extract base64 portion
                         var base64Index = message.Data.IndexOf("base64,");
                         if (base64Index >= 0) {
                             var base64Data = message.Data.Substring(base64Index + 7); // Remove everything before and including "base64,"
-                            fileStream = "data:application/pdf;base64," + base64Data;
+                            dataUri = "data:application/pdf;base64," + base64Data;
                             Log.Debug("Normalized data URI prefix");
                         }
                         else {
@@ -152,7 +152,7 @@ namespace CaldaTra.Server {
                     }
                     else {
                         // Raw base64 data, add prefix
-                        fileStream = "data:application/pdf;base64," + message.Data;
+                        dataUri = "data:application/pdf;base64," + message.Data;
                         Log.Debug("Added data URI prefix to raw base64");
                     }
                 }
@@ -162,7 +162,7 @@ namespace CaldaTra.Server {
                 }
 
                 Log.Information("Opening document on server");
-                _XfaDocumentService.OpenDocument(Context.ConnectionId, fileStream, perfTimer);
+                _XfaDocumentService.OpenDocument(Context.ConnectionId, dataUri, perfTimer);
             }
         }
 
